@@ -1,0 +1,25 @@
+using System.Diagnostics;
+
+namespace XMailAdminProxy
+{
+    /// <summary>
+    /// Starts an external script found by joining a folder and a file name. The call returns as
+    /// soon as the process is launched.
+    /// </summary>
+    public class CommandExecute
+    {
+        public static void StartScript(string path, string fileName)
+        {
+            Process proc = new Process();
+            // The parts are joined as plain strings, so path must end with a directory separator.
+            // For example, "C:\scripts\" plus "run.bat" gives "C:\scripts\run.bat".
+            proc.StartInfo.FileName = path + fileName;
+            // Without the shell the file is started directly as an executable, and it is looked up
+            // without shell file associations.
+            proc.StartInfo.UseShellExecute = false;
+            // Start throws if the file cannot be found or launched. The process is neither awaited
+            // nor disposed here.
+            proc.Start();
+        }
+    }
+}

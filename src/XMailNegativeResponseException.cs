@@ -1,0 +1,14 @@
+namespace XMailAdminProxy
+{
+	/// <summary>
+	/// XMail negative response exception.
+	/// </summary>
+	public class XMailNegativeResponseException : XMailException
+	{
+		public XMailNegativeResponseException(string message, string serverResponse)
+			: base(message)
+		{
+			this.Data.Add("serverResponse", serverResponse);
+		}
+	}
+}
