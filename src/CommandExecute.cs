@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 
 namespace XMailAdminProxy
 {
@@ -11,9 +12,7 @@ namespace XMailAdminProxy
         public static void StartScript(string path, string fileName)
         {
             Process proc = new Process();
-            // The parts are joined as plain strings, so path must end with a directory separator.
-            // For example, "C:\scripts\" plus "run.bat" gives "C:\scripts\run.bat".
-            proc.StartInfo.FileName = path + fileName;
+            proc.StartInfo.FileName = Path.Combine(path, fileName);
             // Without the shell the file is started directly as an executable, and it is looked up
             // without shell file associations.
             proc.StartInfo.UseShellExecute = false;

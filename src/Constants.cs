@@ -35,11 +35,7 @@ namespace XMailAdminProxy
             public const string AddUser = "Adding a user failed.";
             public const string AddCustomDomain = "Setting custom domain file failed.";
             public const string UserList = "Listing users failed.";
-            /// <summary>
-            /// This text says "mailing list user" even though the constant is DeleteUser. It is the
-            /// same string as DeleteMailingListUser.
-            /// </summary>
-            public const string DeleteUser = "Deleting a mailing list user failed.";
+            public const string DeleteUser = "Deleting a user failed.";
             public const string ChangePassword = "Changing a user's password failed.";
             public const string AuthenticateUser = "Authenticate user failed.";
             public const string UserStatistics = "Retrieve user statistics failed.";

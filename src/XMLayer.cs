@@ -569,7 +569,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Deleting a mailing list user failed.", x);
+				throw XMailException.PrepareFriendlyException("Deleting a user failed.", x);
 			}
 
 			return response;
