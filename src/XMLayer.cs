@@ -493,7 +493,7 @@ namespace XMailAdminProxy
 			try
 			{
 				string inputString = string.Format("custdomset\t{0}", CommandField(domainName));
-				response = this.ExecuteCommand(inputString);
+				response = this.ExecuteCommand(inputString, ".\r\n");
 			}
 			catch (XMailException x)
 			{
@@ -881,7 +881,7 @@ namespace XMailAdminProxy
 			try
 			{
 				string command = string.Format("custdomset\t{0}", CommandField(customDomain));
-				response = this.ExecuteCommand(command, data);
+				response = this.ExecuteCommand(command, data + "\r\n.\r\n");
 			}
 			catch (XMailException x)
 			{

@@ -113,8 +113,9 @@ namespace XMailStub
 				{
 					client = this._listener.AcceptTcpClient();
 				}
-				catch (SocketException)
+				catch (Exception x) when (x is SocketException || x is InvalidOperationException)
 				{
+					// Stop was called.
 					return;
 				}
 				Thread session = new Thread(() => this.Serve(client));
