@@ -16,9 +16,10 @@ namespace XMailAdminProxy
             // Without the shell the file is started directly as an executable, and it is looked up
             // without shell file associations.
             proc.StartInfo.UseShellExecute = false;
-            // Start throws if the file cannot be found or launched. The process is neither awaited
-            // nor disposed here.
+            // Start throws if the file cannot be found or launched. The process is not awaited; its
+            // handle is released once it has started.
             proc.Start();
+            proc.Dispose();
         }
     }
 }

@@ -176,10 +176,15 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException)
 			{
+				this._client.Close();
 				throw;
 			}
 			catch (Exception x)
 			{
+				if (this._client != null)
+				{
+					this._client.Close();
+				}
 				throw new XMailException(x);
 			}
 		}
@@ -231,6 +236,10 @@ namespace XMailAdminProxy
 					do
 					{
 						line = sr.ReadLine();
+						if (line == null)
+						{
+							throw new XMailException("Network stream closed.");
+						}
 						sb.Append(line + "\r\n");
 					}
 					while (line != ".");
@@ -362,6 +371,7 @@ namespace XMailAdminProxy
 				if (data != null)
 				{
 					this.Send(data);
+					this.Receive();
 				}
 			}
 			catch (XMailException)
@@ -383,7 +393,15 @@ namespace XMailAdminProxy
 			string response = string.Empty;
 
 			this.Login();
-			response = this.ExecuteCommand(command, data);
+			try
+			{
+				response = this.ExecuteCommand(command, data);
+			}
+			catch (XMailException)
+			{
+				this._client.Close();
+				throw;
+			}
 			this.Logout();
 
 			return response;

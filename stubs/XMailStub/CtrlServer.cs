@@ -195,7 +195,8 @@ namespace XMailStub
 		}
 
 		/// <summary>
-		/// Accepts a command's data: answers +00101, then reads lines up to a line holding only a dot.
+		/// Accepts a command's data: answers +00101, then reads lines up to a line holding only a dot;
+		/// the command answers done after it.
 		/// </summary>
 		private static List<string> ReadData(StreamReader reader, Stream stream)
 		{
@@ -375,7 +376,7 @@ namespace XMailStub
 					Fields(f, 2, 2);
 					user = this.GetUser(f[1], f[2]);
 					user.MailProc = ReadData(reader, stream);
-					return string.Empty;
+					return done;
 
 				case "cfgfileget":
 					Fields(f, 1, 1);
@@ -386,7 +387,7 @@ namespace XMailStub
 					string file = this.Root(f[1]);
 					Directory.CreateDirectory(Path.GetDirectoryName(file));
 					File.WriteAllLines(file, ReadData(reader, stream));
-					return string.Empty;
+					return done;
 
 				case "filelist":
 					Fields(f, 2, 2);
@@ -408,7 +409,7 @@ namespace XMailStub
 				case "custdomset":
 					Fields(f, 1, 1);
 					this._customDomains[f[1]] = ReadData(reader, stream);
-					return string.Empty;
+					return done;
 
 				case "custdomdel":
 					Fields(f, 1, 1);

@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 using XMailStub;
 
@@ -74,11 +78,27 @@ namespace XMailAdminProxy.Tests
 		}
 
 		[Fact]
-		public void ExecuteCommandWithoutConnectionRaisesXMailException()
+		public void ExecuteCommandWithoutConnectionOrWithAListCutShortRaisesXMailException()
 		{
 			XMailException x = Assert.Throws<XMailException>(() => this._layer.ExecuteCommand("domainlist"));
-
 			Assert.Equal(Constants.streamClosed, x.Message);
+
+			// A server that closes the connection in the middle of a list.
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			TcpClient client = new TcpClient(host, ((IPEndPoint)listener.LocalEndpoint).Port);
+			XMLayer layer = new XMLayer(client, client.GetStream(), host, 0);
+			Task<string> reply;
+			using (TcpClient peer = listener.AcceptTcpClient())
+			{
+				reply = Task.Run(() => layer.ExecuteCommand("domainlist"));
+				new StreamReader(peer.GetStream()).ReadLine();
+				byte[] cut = Encoding.ASCII.GetBytes("+00100 OK\r\n\"a.com\"\r\n");
+				peer.GetStream().Write(cut, 0, cut.Length);
+			}
+			listener.Stop();
+			AggregateException cutShort = Assert.Throws<AggregateException>(() => reply.Wait(5000));
+			Assert.Equal(Constants.streamClosed, cutShort.InnerException.Message);
 		}
 
 		#endregion
