@@ -446,7 +446,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Adding a domain failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.AddDomain, x);
 			}
 
 			return response;
@@ -468,7 +468,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Deleting a domain failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.DeleteDomain, x);
 			}
 
 			return response;
@@ -493,7 +493,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Adding a user failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.AddUser, x);
 			}
 
 			return response;
@@ -515,7 +515,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Setting custom domain file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.AddCustomDomain, x);
 			}
 
 			return response;
@@ -539,7 +539,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Listing users failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.UserList, x);
 			}
 
 			return response;
@@ -564,7 +564,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Listing users failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.UserList, x);
 			}
 
 			return response;
@@ -587,7 +587,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Deleting a user failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.DeleteUser, x);
 			}
 
 			return response;
@@ -611,7 +611,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Changing a user's password failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.ChangePassword, x);
 			}
 
 			return response;
@@ -635,7 +635,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Authenticate user failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.AuthenticateUser, x);
 			}
 
 			return response;
@@ -677,7 +677,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Retrieve user statistics failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.UserStatistics, x);
 			}
 
 			return response;
@@ -718,7 +718,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Adding a mailing list user failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.AddMailingListUser, x);
 			}
 
 			return response;
@@ -742,7 +742,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Deleting a mailing list user failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.DeleteMailingListUser, x);
 			}
 
 			return response;
@@ -765,7 +765,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Listing mailing list users failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.ListMailingListUsers, x);
 			}
 
 			return response;
@@ -788,7 +788,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Getting mailproc.tab file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.GetMailProcTab, x);
 			}
 
 			return response;
@@ -812,7 +812,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Setting mailproc.tab file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.SetMailProcTab, x);
 			}
 
 			return response;
@@ -837,7 +837,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Getting configuration file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.GetCtrlAccounts, x);
 			}
 
 			return response;
@@ -858,7 +858,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Setting configuration file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.SetCtrlAccounts, x);
 			}
 
 			return response;
@@ -880,7 +880,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Getting custom domain file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.GetCustomDomainTab, x);
 			}
 
 			return response;
@@ -903,7 +903,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Setting custom domain file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.SetCustomDomainTab, x);
 			}
 
 			return response;
@@ -920,7 +920,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Setting custom domain file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.SetCustomDomainTab, x);
 			}
 
 			return response;
@@ -940,7 +940,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Getting configuration file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.GetConfigFile, x);
 			}
 
 			return response;
@@ -960,7 +960,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Setting configuration file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.SetConfigFile, x);
 			}
 
 			return response;
@@ -987,7 +987,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Adding an alias failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.AddAlias, x);
 			}
 
 			return response;
@@ -1010,7 +1010,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Deleting an alias failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.DeleteAlias, x);
 			}
 
 			return response;
@@ -1043,7 +1043,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Listing aliases failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.ListAliases, x);
 			}
 
 			return response;
@@ -1075,7 +1075,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Listing user vars failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.ListUserVariables, x);
 			}
 
 			return response;
@@ -1109,7 +1109,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Setting user vars failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.SetUserVariables, x);
 			}
 
 			return response;
@@ -1134,7 +1134,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Listing users failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.ListUsers, x);
 			}
 
 			return response;
@@ -1165,7 +1165,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Adding a POP3 external link failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.AddPop3ExternalLink, x);
 			}
 
 			return response;
@@ -1182,7 +1182,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Deleting a POP3 external link failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.DeletePop3ExternalLink, x);
 			}
 
 			return response;
@@ -1207,7 +1207,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Listing POP3 external links failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.ListPop3ExternalLink, x);
 			}
 
 			return response;
@@ -1247,7 +1247,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Enabling/disabling a POP3 external link failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.TogglePop3ExternalLink, x);
 			}
 
 			return response;
@@ -1293,7 +1293,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Listing files failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.ListFiles, x);
 			}
 
 			return response;
@@ -1314,7 +1314,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Getting configuration file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.GetConfigFile, x);
 			}
 
 			return response;
@@ -1334,7 +1334,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Setting configuration file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.SetConfigFile, x);
 			}
 
 			return response;
@@ -1355,7 +1355,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Listing frozen messages failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.ListFrozenMessages, x);
 			}
 
 			return response;
@@ -1376,7 +1376,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Rescheduling frozen message failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.RescheduleFrozenMessages, x);
 			}
 
 			return response;
@@ -1397,7 +1397,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Deleting frozen message failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.DeleteFrozenMessages, x);
 			}
 
 			return response;
@@ -1418,7 +1418,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Getting frozen message failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.GetFrozenMessage, x);
 			}
 
 			return response;
@@ -1439,7 +1439,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Getting frozen message log file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.GetFrozenMessageLogFile, x);
 			}
 
 			return response;
@@ -1471,7 +1471,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Starting a queue flush failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.StartQueueFlush, x);
 			}
 
 			return response;
@@ -1501,7 +1501,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Listing handled domains failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.ListDomains, x);
 			}
 
 			return response;
@@ -1533,7 +1533,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Adding a domain alias failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.AddDomainAlias, x);
 			}
 
 			return response;
@@ -1550,7 +1550,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Deleting a domain alias failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.DeleteDomainAlias, x);
 			}
 
 			return response;
@@ -1576,7 +1576,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Listing alias domains failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.ListDomainAlias, x);
 			}
 
 			return response;
@@ -1602,7 +1602,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Getting custom domain file failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.GetCustomDomainFile, x);
 			}
 
 			return response;
@@ -1619,7 +1619,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Listing custom domains failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.ListCustomDomains, x);
 			}
 
 			return response;
@@ -1655,7 +1655,7 @@ namespace XMailAdminProxy
 			}
 			catch (XMailException x)
 			{
-				throw XMailException.PrepareFriendlyException("Counting users failed.", x);
+				throw XMailException.PrepareFriendlyException(Constants.FriendlyExceptions.GetTotalUsers, x);
 			}
 
 			return totalUsers;
