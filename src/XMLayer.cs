@@ -219,14 +219,14 @@ namespace XMailAdminProxy
 
 				if (this._stream == null)
 				{
-					throw new XMailException("Network stream closed.");
+					throw new XMailException(Constants.streamClosed);
 				}
 
 				StreamReader sr = new StreamReader(this._stream, true);
 				response = sr.ReadLine();
 				if (!IsPositiveResponse(response, out isMultiLine))
 				{
-					throw new XMailNegativeResponseException("Negative server response.", response);
+					throw new XMailNegativeResponseException(Constants.negativeResponse, response);
 				}
 
 				if (isMultiLine)
@@ -238,7 +238,7 @@ namespace XMailAdminProxy
 						line = sr.ReadLine();
 						if (line == null)
 						{
-							throw new XMailException("Network stream closed.");
+							throw new XMailException(Constants.streamClosed);
 						}
 						sb.Append(line + "\r\n");
 					}
@@ -305,7 +305,7 @@ namespace XMailAdminProxy
 			{
 				if (this._stream == null)
 				{
-					throw new XMailException("Network stream closed.");
+					throw new XMailException(Constants.streamClosed);
 				}
 
 				byte[] buffer = Encoding.UTF8.GetBytes(command);

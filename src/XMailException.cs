@@ -34,7 +34,7 @@ namespace XMailAdminProxy
 		/// Initializes a new instance of the <see cref="XMailException"/> class.
 		/// </summary>
 		public XMailException(Exception inner)
-			: base((inner!=null?inner.Message:"Error occured."), inner)
+			: base((inner!=null?inner.Message:Constants.errorOccured), inner)
 		{ }
 
 		#endregion

@@ -8,7 +8,7 @@ namespace XMailAdminProxy
 		public XMailNegativeResponseException(string message, string serverResponse)
 			: base(message)
 		{
-			this.Data.Add("serverResponse", serverResponse);
+			this.Data.Add(Constants.serverResponseExceptionKey, serverResponse);
 		}
 	}
 }
